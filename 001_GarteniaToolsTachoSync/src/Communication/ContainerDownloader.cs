@@ -11,6 +11,7 @@ using Gartenia.Api.FileExchange.Client.Model;
 using Gartenia.Tools.TachoSync.Models;
 using Microsoft.Extensions.Logging;
 using RestSharp;
+using Directory = System.IO.Directory;
 
 namespace Gartenia.Tools.TachoSync.Communication
 {
@@ -41,7 +42,7 @@ namespace Gartenia.Tools.TachoSync.Communication
 
             logger?.LogInformation("download starting");
 
-            DownloadAccount(account, proxySettings, companies);
+            await DownloadAccount(account, proxySettings, companies);
         }
 
         private bool IsPathValid(string path, string accountName)
@@ -84,7 +85,7 @@ namespace Gartenia.Tools.TachoSync.Communication
             return true;
         }
 
-        private object DownloadAccount(AccountSettings account, ProxySettings proxySettings, IEnumerable<CompanyHelper> companies)
+        private async Task<object> DownloadAccount(AccountSettings account, ProxySettings proxySettings, IEnumerable<CompanyHelper> companies)
         {
             var api = new ContainerApi(ApiHelper.BuildConfiguration(account.Credentials, proxySettings))
             {
@@ -100,7 +101,7 @@ namespace Gartenia.Tools.TachoSync.Communication
                     // IsFinished starts false for each helper and is set only during this run.
                     if (company.IsFinished) { continue; }
 
-                    DownloadCompany(wrapper, api, company);
+                    await DownloadCompany(wrapper, api, company);
 
                     // Saving after each company keeps the offsets reached even if a later company
                     // or the run is interrupted.
@@ -111,7 +112,7 @@ namespace Gartenia.Tools.TachoSync.Communication
             return new object();
         }
 
-        private async void DownloadCompany(ResiliencePipelineWrapper<ContainerSet> wrapper, ContainerApi api, CompanyHelper company)
+        private async Task DownloadCompany(ResiliencePipelineWrapper<ContainerSet> wrapper, ContainerApi api, CompanyHelper company)
         {
             logger?.LogInformation("starting download of {0} at offset {1}", company.Token, company.Offset);
 
