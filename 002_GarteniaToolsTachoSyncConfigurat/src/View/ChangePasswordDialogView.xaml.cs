@@ -19,6 +19,8 @@ namespace Gartenia.Tools.TachoSync.Configurator.View
             viewModel.View = this;
             viewModel.CancellationToken = cancellationToken;
             viewModel.Logger = logger;
+            NewPasswordBox.PasswordChanged += viewModel.NewPasswordChanged;
+            ConfirmedPasswordBox.PasswordChanged += viewModel.ConfirmedPasswordChanged;
 
             // Focus starts in the new password field so the user can type at once.
             NewPasswordBox.Focus();

@@ -16,6 +16,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.View
             CheckCredentialsDialogViewModel viewModel = (CheckCredentialsDialogViewModel)DataContext;
             viewModel.CredentialsViewModel = credentials;
             viewModel.Proxy = proxy;
+            PasswordBox.PasswordChanged += viewModel.PasswordChanged;
 
             // The password field gets focus first.
             PasswordBox.Focus();

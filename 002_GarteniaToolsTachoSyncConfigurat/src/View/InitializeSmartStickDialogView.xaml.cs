@@ -19,6 +19,8 @@ namespace Gartenia.Tools.TachoSync.Configurator.View
             viewModel.View = this;
             viewModel.CancellationToken = cancellationToken;
             viewModel.Logger = logger;
+            NewPasswordBox.PasswordChanged += viewModel.NewPasswordChanged;
+            ConfirmedPasswordBox.PasswordChanged += viewModel.ConfirmedPasswordChanged;
 
             // The new password field receives focus when the dialog opens.
             NewPasswordBox.Focus();

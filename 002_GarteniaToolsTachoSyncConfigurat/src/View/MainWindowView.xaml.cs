@@ -26,6 +26,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.View
             ProxyPasswordBox.Password = credentialsViewModel.Password;
             // Enabling or disabling the box calls the view model's ResetPassword.
             ProxyPasswordBox.IsEnabledChanged += credentialsViewModel.ResetPassword;
+            ProxyPasswordBox.PasswordChanged += credentialsViewModel.PasswordChanged;
 
             Title = $"GARTENIA TransferTool ({Assembly.GetExecutingAssembly().GetName().Version})";
         }

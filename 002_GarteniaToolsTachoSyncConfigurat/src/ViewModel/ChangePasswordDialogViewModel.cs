@@ -10,6 +10,8 @@ using System.Windows.Input;
 
 namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 {
+    using SmartStick = Gartenia.Tools.TachoSync.SmartStick.SmartStick;
+
     /// <summary>
     /// Dialog that sets a new BLE password on the stick once both entries agree and pass the
     /// character rules; subclasses replace SaveChangesAsync to do more.

@@ -7,6 +7,8 @@ using System.Windows.Input;
 
 namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 {
+    using SmartStick = Gartenia.Tools.TachoSync.SmartStick.SmartStick;
+
     /// <summary>
     /// First set-up dialog: sets the operating mode with a wait time and then the BLE password.
     /// </summary>

@@ -32,7 +32,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
         /// <summary>
         /// Static, and replaced after every cancel or failed run because a cancelled source cannot
         /// be reset. The SmartStick settings are re-pointed to each new instance through
-        /// ResetCancellationToken.
+        /// ResetCancellationToken, the resilience pipeline through its static source.
         /// </summary>
         private static CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
         private bool isSyncRunning;
@@ -278,6 +278,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
                     cancellationTokenSource = new CancellationTokenSource();
 
                     Settings.SmartStick.ResetCancellationToken(cancellationTokenSource);
+                    ResiliencePipelineWrapper<object>.CancellationTokenSource = cancellationTokenSource;
                 }
                 finally
                 {
@@ -353,6 +354,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 
             // The SmartStick settings hold their own reference and must be handed the new source.
             Settings.SmartStick.ResetCancellationToken(cancellationTokenSource);
+            ResiliencePipelineWrapper<object>.CancellationTokenSource = cancellationTokenSource;
 
             logger.LogInformation("up-/download cancelled");
         }

@@ -13,6 +13,8 @@ using System.Windows.Input;
 
 namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 {
+    using SmartStick = Gartenia.Tools.TachoSync.SmartStick.SmartStick;
+
     public class SmartStickConfigViewModel : NotifyableBase, ISmartStickCommunication
     {
         private bool isFirmwareUpdateEnabled = false;
@@ -245,7 +247,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
         /// <summary>
         /// Equals on the boxed nullable is false when no mode is selected.
         /// </summary>
-        public bool IsWaitTimeComboEnabled => IsInitialized && canSetMode && SmartStick.DisplayModes.Hybrid.Equals(selectedMode);
+        public bool IsWaitTimeComboEnabled => IsInitialized && canSetMode && SmartStick.DisplayModes.HybridMode.Equals(selectedMode);
 
         public string[] WaitTimeComboBoxItems => IsWaitTimeComboEnabled ? (SmartStickViewModel.WaitTimes) : Array.Empty<string>();
 
@@ -255,11 +257,11 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
             {
                 switch (selectedMode)
                 {
-                    case SmartStick.DisplayModes.SmartStick:
+                    case SmartStick.DisplayModes.AppMode:
                         return Resources.DialogInitSmartStickAppModeRadioButton;
-                    case SmartStick.DisplayModes.TachoStation:
+                    case SmartStick.DisplayModes.TachoStationMode:
                         return Resources.DialogInitSmartStickTachoStationRadioButton;
-                    case SmartStick.DisplayModes.Hybrid:
+                    case SmartStick.DisplayModes.HybridMode:
                         return Resources.DialogInitSmartStickHybridModeRadioButton;
                     default:
                         return null;
@@ -271,17 +273,17 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
                 // clears the mode but leaves the wait time as it was.
                 if (Resources.DialogInitSmartStickAppModeRadioButton.Equals(value))
                 {
-                    selectedMode = SmartStick.DisplayModes.SmartStick;
+                    selectedMode = SmartStick.DisplayModes.AppMode;
                     WaitTime = null;
                 }
                 else if (Resources.DialogInitSmartStickTachoStationRadioButton.Equals(value))
                 {
-                    selectedMode = SmartStick.DisplayModes.TachoStation;
+                    selectedMode = SmartStick.DisplayModes.TachoStationMode;
                     WaitTime = null;
                 }
                 else if (Resources.DialogInitSmartStickHybridModeRadioButton.Equals(value))
                 {
-                    selectedMode = SmartStick.DisplayModes.Hybrid;
+                    selectedMode = SmartStick.DisplayModes.HybridMode;
                     WaitTime = "1";
                 }
                 else
@@ -738,13 +740,13 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
                 // options are written.
                 switch (selectedMode)
                 {
-                    case SmartStick.DisplayModes.SmartStick:
+                    case SmartStick.DisplayModes.AppMode:
                         value = uint.MaxValue;
                         break;
-                    case SmartStick.DisplayModes.TachoStation:
+                    case SmartStick.DisplayModes.TachoStationMode:
                         value = 0;
                         break;
-                    case SmartStick.DisplayModes.Hybrid:
+                    case SmartStick.DisplayModes.HybridMode:
                         // Minutes to milliseconds, e.g. 5 gives 300000. Choosing hybrid in
                         // SmartStickMode always sets a wait time first.
                         value = (uint)TimeSpan.FromMinutes((double)waitTimeMinutes.Value).TotalMilliseconds;

@@ -17,6 +17,8 @@ using System.Windows.Threading;
 
 namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 {
+    using SmartStick = Gartenia.Tools.TachoSync.SmartStick.SmartStick;
+
     public class SmartStickFirmwareViewModel : NotifyableBase, ISmartStickCommunication
     {
         private const string FileFilterDescription = "BIN-file";

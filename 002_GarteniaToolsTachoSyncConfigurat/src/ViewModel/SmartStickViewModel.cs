@@ -21,6 +21,8 @@ using static Gartenia.Tools.TachoSync.SmartStick.SmartStick;
 
 namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 {
+    using SmartStick = Gartenia.Tools.TachoSync.SmartStick.SmartStick;
+
     public class SmartStickViewModel : NotifyableBase
     {
         internal const string FirmwareSerialPrefix = "SK";

@@ -1,0 +1,26 @@
+using System;
+
+namespace Gartenia.Tools.TachoSync.Configurator.Code
+{
+    /// <summary>
+    /// Asks for the SmartStick configuration to be read again.
+    /// </summary>
+    public class ReloadEventArgs : EventArgs
+    {
+        /// <summary>
+        /// Whether a key with unknown firmware is reported to the user.
+        /// </summary>
+        public bool ShowDialogOnError { get; }
+
+        /// <summary>
+        /// Whether a newer firmware is looked for once the key is read.
+        /// </summary>
+        public bool SearchForFirmwareUpdate { get; }
+
+        public ReloadEventArgs(bool reloadSettings, bool allowPartialReset = false)
+        {
+            ShowDialogOnError = reloadSettings;
+            SearchForFirmwareUpdate = allowPartialReset;
+        }
+    }
+}
