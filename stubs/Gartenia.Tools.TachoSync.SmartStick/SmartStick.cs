@@ -1,8 +1,8 @@
 // Stand-in for the SmartStick (TachoKEY) USB key and its driver, which cannot be had here: only
-// what the configurator calls. The key's state (serial, configuration, mode, BLE password, LED,
-// firmware) is kept in memory; its files are the files of the folder named by the environment
-// variable SMARTSTICK_DIR. Without that variable no key is plugged in and every call throws
-// NoSmartKeyDetectedException.
+// what the configurator calls. Its configuration, mode and BLE password are kept in memory, the
+// serial and firmware version are constants and the LED colour is only logged; its files are the
+// files of the folder named by the environment variable SMARTSTICK_DIR. Without that variable no
+// key is plugged in and every call throws NoSmartKeyDetectedException.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
