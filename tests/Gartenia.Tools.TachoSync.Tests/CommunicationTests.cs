@@ -46,6 +46,18 @@ namespace Gartenia.Tools.TachoSync.Tests
         }
 
         [Fact]
+        public void BuildConfiguration_FailedTokenRefreshKeepsTheTokens()
+        {
+            // The identity server cannot be reached here, so the refresh gets no answer.
+            var token = new Token(new TokenResponse { AccessToken = "abc", RefreshToken = "refresh", ExpiresIn = -1, RefreshExpiration = 600 });
+
+            var bearer = ApiHelper.BuildConfiguration(new Credentials { Username = "alice", Token = token });
+
+            Assert.Equal("Bearer abc", bearer.DefaultHeaders["Authorization"]);
+            Assert.Equal("refresh", token.RefreshToken);
+        }
+
+        [Fact]
         public void ProxySettingsToWebProxy_NullWhileDisabledElseAddressPortAndCredentials()
         {
             var proxy = new ProxySettings();

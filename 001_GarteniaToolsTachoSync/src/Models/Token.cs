@@ -16,7 +16,7 @@ namespace Gartenia.Tools.TachoSync.Models
 
         /// <summary>
         /// Reading refreshes on demand: after access expiry but before refresh expiry it posts a
-        /// refresh-token grant and replaces all four values.
+        /// refresh-token grant and, when it is granted, replaces all four values.
         /// </summary>
         public string AccessToken
         {
@@ -34,12 +34,15 @@ namespace Gartenia.Tools.TachoSync.Models
                     // Sende die Anfrage an den Server
                     var refreshTokenResult = JsonConvert.DeserializeObject<TokenResponse>(new RestClient("https://login.vendor.example/realms/fleet").Execute(request).Content);
 
-                    // An error response leaves the tokens null and the expiries at zero seconds
-                    // from now.
-                    accessToken = refreshTokenResult.AccessToken;
-                    ExpiresIn = refreshTokenResult.ExpiresIn;
-                    RefreshToken = refreshTokenResult.RefreshToken;
-                    RefreshExpiration = refreshTokenResult.RefreshExpiration;
+                    // A failed call (no content) or an error response leaves the tokens as they
+                    // were.
+                    if (refreshTokenResult?.AccessToken != null)
+                    {
+                        accessToken = refreshTokenResult.AccessToken;
+                        ExpiresIn = refreshTokenResult.ExpiresIn;
+                        RefreshToken = refreshTokenResult.RefreshToken;
+                        RefreshExpiration = refreshTokenResult.RefreshExpiration;
+                    }
                 }
                 return accessToken;
             }

@@ -8,7 +8,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.Code
     public class ReloadEventArgs : EventArgs
     {
         /// <summary>
-        /// Whether a key with unknown firmware is reported to the user.
+        /// Whether a missing key or a key with unknown firmware is reported to the user.
         /// </summary>
         public bool ShowDialogOnError { get; }
 

@@ -72,8 +72,10 @@ namespace Gartenia.Tools.TachoSync.Configurator.View
             }
             else
             {
-                // Hiding the tab stops USB device notifications.
+                // Hiding the tab stops USB device notifications and removes the hook, which the
+                // next show adds again.
                 UsbNotification.UnregisterUsbDeviceNotification();
+                (PresentationSource.FromVisual(TachoSyncTab) as System.Windows.Interop.HwndSource)?.RemoveHook(((MainWindowViewModel)this.DataContext).Settings.SmartStick.SmartStickConnectionHandler);
 
             }
         }
@@ -91,7 +93,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.View
             // With a 1400-high working area, Height is 1400 and MaxHeight is 1125. With a 900-high
             // area, both are 900.
             MaxHeight = System.Math.Min(Height, maxHeight);
-            Top = workingArea.Top + (workingArea.Height - Height) / 2;
+            Top = workingArea.Top + (workingArea.Height - MaxHeight) / 2;
         }
     }
 }

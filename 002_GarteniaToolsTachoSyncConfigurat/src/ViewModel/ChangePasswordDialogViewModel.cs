@@ -102,8 +102,8 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
                 }
 
                 // Setting this from a getter also raises CanExecuteChanged on the save command, so
-                // the button follows whatever was last rendered.
-                CanSaveChanges = string.IsNullOrEmpty(errorText);
+                // the button follows whatever was last rendered; it stays off while a save runs.
+                CanSaveChanges = string.IsNullOrEmpty(errorText) && !IsSaving;
                 NotifyPropertyChanged("ErrorTextVisibility");
                 return errorText;
             }
@@ -134,6 +134,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
         internal CancellationToken CancellationToken { get; set; }
         internal ILogger Logger { get; set; }
         internal Window View { get; set; }
+        protected bool IsSaving { get; set; }
 
         public void NewPasswordChanged(object sender, RoutedEventArgs args)
         {
@@ -160,8 +161,11 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
             try
             {
                 // Disabled during the confirmation and the device calls so a second click cannot
-                // start another run; re-enabled in finally.
+                // start another run; validated again in finally. The password is taken now, as
+                // validated, so typing during the device calls does not change it.
+                IsSaving = true;
                 CanSaveChanges = false;
+                var password = newPassword;
                 if (CustomMessageBoxView.Show(Resources.MessageBoxTextChangePasswordConfirmation,
                                               Resources.MessageBoxCaptionAreYouSure,
                                               MessageBoxButton.YesNo,
@@ -170,7 +174,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
                     Mouse.OverrideCursor = Cursors.Wait;
 
                     await SmartStick.ResetBlePasswordAsync(CancellationToken, Logger);
-                    await SmartStick.SetBlePasswordAsync(CancellationToken, Logger, newPassword);
+                    await SmartStick.SetBlePasswordAsync(CancellationToken, Logger, password);
 
                     // The cursor is restored before the success box, so the box does not show a
                     // wait cursor.
@@ -193,7 +197,9 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
             finally
             {
                 Mouse.OverrideCursor = oldCursor;
-                CanSaveChanges = true;
+                IsSaving = false;
+                // The view reads ErrorText again, which sets CanSaveChanges from the entries.
+                NotifyPropertyChanged("ErrorText");
             }
         }
     }

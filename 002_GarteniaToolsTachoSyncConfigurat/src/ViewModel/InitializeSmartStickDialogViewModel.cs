@@ -111,7 +111,9 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
             var oldCursor = Mouse.OverrideCursor;
             try
             {
+                IsSaving = true;
                 CanSaveChanges = false;
+                var password = NewPassword;
                 if (CustomMessageBoxView.Show(Resources.MessageBoxTextInitSmartStickConfirmation,
                                               Resources.MessageBoxCaptionAreYouSure,
                                               MessageBoxButton.YesNo,
@@ -140,7 +142,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
                     // The mode is written before the password; a failure after it leaves the mode
                     // set but the password unchanged.
                     await SmartStick.SetModeAsync(CancellationToken, Logger, SmartStick.HardwareModes.DebugMode, timeout);
-                    await SmartStick.SetBlePasswordAsync(CancellationToken, Logger, NewPassword);
+                    await SmartStick.SetBlePasswordAsync(CancellationToken, Logger, password);
 
                     Mouse.OverrideCursor = oldCursor;
                     CustomMessageBoxView.Show(Resources.MessageBoxTextChangePasswordSuccess,
@@ -161,7 +163,8 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
             finally
             {
                 Mouse.OverrideCursor = oldCursor;
-                CanSaveChanges = true;
+                IsSaving = false;
+                NotifyPropertyChanged("ErrorText");
             }
         }
     }

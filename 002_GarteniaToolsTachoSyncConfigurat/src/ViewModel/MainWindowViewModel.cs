@@ -156,10 +156,13 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
             syncAllCommand = new DelegateCommand(o =>
             {
                 // Clearing the stored company offsets before delegating makes the next run a full
-                // sync.
-                logger.LogInformation("full sync requested - resetting company-offsets");
-                foreach (TachoSyncAccountSettingsViewModel accountSettings in Settings.AccountSettings)
-                    accountSettings.Model.CompanyOffsets.Clear();
+                // sync. A running sync keeps the offsets it works on.
+                if (!IsSyncRunning)
+                {
+                    logger.LogInformation("full sync requested - resetting company-offsets");
+                    foreach (TachoSyncAccountSettingsViewModel accountSettings in Settings.AccountSettings)
+                        accountSettings.Model.CompanyOffsets.Clear();
+                }
 
                 SyncCommand.Execute(o);
             }, o => SyncCommand.CanExecute(o));
@@ -239,11 +242,10 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
         
         private void StartSync()
         {
+            // Set before the task starts, so a second click already finds the sync running.
+            IsSyncRunning = true;
             Task.Run(async () =>
             {
-                // Set inside the task, so IsSyncRunning can still be false briefly after StartSync
-                // returns.
-                IsSyncRunning = true;
                 // Captured once per run. CancelContainerClient cancels this source before swapping
                 // it, so the run sees the request.
                 CancellationToken cancellationToken = cancellationTokenSource.Token;

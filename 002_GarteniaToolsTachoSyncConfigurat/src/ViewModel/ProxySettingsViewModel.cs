@@ -16,7 +16,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
     /// </summary>
     public class ProxySettingsViewModel : NotifyableBase, IDataErrorInfo
     {
-        private readonly static Regex AddressValidationRegex = new Regex(@".*");
+        private readonly static Regex AddressValidationRegex = new Regex(@"^\S+$");
 
         private readonly Models.ProxySettings model;
         private readonly DelegateCommand testCommand;

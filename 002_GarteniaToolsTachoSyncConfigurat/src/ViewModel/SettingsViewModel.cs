@@ -116,7 +116,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 			// minutes only.
 			UpdateInterval = (int)model.UpdateInterval.TotalMinutes;
 			containerFormat = model.ContainerFormat;
-			SmartStick = new SmartStickViewModel(model, new SmartStickAccountSettingsViewModel(model.SmartStickAccountSettings, null, cancellationToken, logger), cancellationTokenSource.Token, App.LoggerFactory);
+			SmartStick = new SmartStickViewModel(model, new SmartStickAccountSettingsViewModel(model.SmartStickAccountSettings, ProxySettings, cancellationToken, logger), cancellationTokenSource.Token, App.LoggerFactory);
 		}
 
 		private void AccountSettingsChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -163,9 +163,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 		internal void AddAccount(EventHandler onCredentialValidityChanged)
 		{
 			TachoSyncAccountSettingsViewModel tachoSyncAccountSettingsViewModel = new TachoSyncAccountSettingsViewModel(ProxySettings, cancellationToken, logger);
-			// The Add branch of AccountSettingsChanged also subscribes AccountChanged, so a new
-			// account added here is subscribed twice.
-			tachoSyncAccountSettingsViewModel.PropertyChanged += AccountChanged;
+			// The Add branch of AccountSettingsChanged subscribes AccountChanged.
 			tachoSyncAccountSettingsViewModel.Credentials.IsValidChanged += onCredentialValidityChanged;
 			AccountSettings.Add(tachoSyncAccountSettingsViewModel);
 		}

@@ -587,7 +587,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
                 try
                 {
                     SmartStickOperationStarting(this, EventArgs.Empty);
-                    SerialNumber = await GetSerialNumber();
+                    SerialNumber = await GetSerialNumber(e.ShowDialogOnError);
                     // A null serial means no key or a read error, and GetSerialNumber has already
                     // handled it. A serial without "SK" shows the firmware message only when the
                     // caller asked for error dialogs.
@@ -630,14 +630,16 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
                     {
                         // Mode is encoded in a wait time in milliseconds: 0 is tacho station,
                         // uint.MaxValue is app mode, anything else is hybrid. Null means the key
-                        // gives no mode, so the mode combo is disabled.
+                        // gives no mode, so the mode combo is disabled and no mode is selected.
                         uint? waitTimeMilliSeconds = await SmartStick.GetWaitTimeAsync(cancellationToken, logger);
                         if (waitTimeMilliSeconds == null)
                         {
                             CanSetMode = false;
+                            SmartStickMode = null;
                         }
                         else
                         {
+                            CanSetMode = true;
                             switch (waitTimeMilliSeconds)
                             {
                                 case 0:

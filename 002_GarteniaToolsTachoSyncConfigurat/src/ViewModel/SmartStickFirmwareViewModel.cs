@@ -232,7 +232,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 
             try
             {
-                var httpClient = new HttpClient() { BaseAddress = new Uri(FirmwareUri) };
+                using var httpClient = new HttpClient() { BaseAddress = new Uri(FirmwareUri) };
                 string newFirmware = await httpClient.GetStringAsync("SmartStick_Firmware_HEAD.txt");
 
                 string firmwareVersion = newFirmware.Split('_')[1];
@@ -259,7 +259,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 
             try
             {
-                var httpClient = new HttpClient() { BaseAddress = new Uri(FirmwareUri) };
+                using var httpClient = new HttpClient() { BaseAddress = new Uri(FirmwareUri) };
                 var firmware = await httpClient.GetByteArrayAsync(newFirmware);
                 var path = Settings.DataPath.Replace("configuration.dat", GetFirmwareFileName(this.newFirmware));
                 File.WriteAllBytes(path, firmware);
@@ -304,7 +304,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
         {
             string firmwarePathTmp;
 
-            if (!CommonFileDialog.IsPlatformSupported)
+            if (CommonFileDialog.IsPlatformSupported)
             {
                 var dialog = new CommonOpenFileDialog
                 {
@@ -359,12 +359,12 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
                     await SmartStick.EnterBootloaderAsync(this.cancellationToken, this.logger);
                     await Task.Delay(TimeSpan.FromSeconds(2d));
                 }
-                catch (SmartStick.CouldNotEnterBootloaderException)
+                catch (Exception)
                 {
                     Mouse.OverrideCursor = oldCursor;
-                    await SmartStick.SetLedColorAsync(this.cancellationToken, this.logger, System.Drawing.Color.Red);
+                    try { await SmartStick.SetLedColorAsync(this.cancellationToken, this.logger, System.Drawing.Color.Red); } catch { }
                     CustomMessageBoxView.Show(Resources.MessageBoxTextBootloaderError, string.Empty, MessageBoxButton.OK, MessageBoxImage.Hand);
-                    await SmartStick.SetLedColorAsync(this.cancellationToken, this.logger, System.Drawing.Color.Blue);
+                    try { await SmartStick.SetLedColorAsync(this.cancellationToken, this.logger, System.Drawing.Color.Blue); } catch { }
                     this.IsFirmwareUpdateEnabled = true;
                     this.SmartStickOperationStopped.Invoke(this, EventArgs.Empty);
                     Mouse.OverrideCursor = oldCursor;

@@ -174,7 +174,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
             try
             {
 
-                var httpClient = new HttpClient() { BaseAddress = new Uri("https://api.firmware-host.example/download/ts/") };
+                using var httpClient = new HttpClient() { BaseAddress = new Uri("https://api.firmware-host.example/download/ts/") };
                 var newVersion = httpClient.GetStringAsync("TransferTool_Update.txt").GetAwaiter().GetResult().Trim(new char[] { '\n', });
 
                 if (string.IsNullOrEmpty(newVersion))
@@ -336,6 +336,8 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 #pragma warning restore CA1031 // Do not catch general exception types
             {
                 this.logger.LogError(exception, "error uploading files from smartstick");
+                Mouse.OverrideCursor = oldCursor;
+                CustomMessageBoxView.Show(Resources.MessageBoxTextUploadError, string.Empty, MessageBoxButton.OK, MessageBoxImage.Hand);
             }
             finally
             {
