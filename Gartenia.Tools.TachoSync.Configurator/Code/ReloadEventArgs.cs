@@ -17,10 +17,10 @@ namespace Gartenia.Tools.TachoSync.Configurator.Code
         /// </summary>
         public bool SearchForFirmwareUpdate { get; }
 
-        public ReloadEventArgs(bool reloadSettings, bool allowPartialReset = false)
+        public ReloadEventArgs(bool showDialogOnError, bool searchForFirmwareUpdate = false)
         {
-            ShowDialogOnError = reloadSettings;
-            SearchForFirmwareUpdate = allowPartialReset;
+            ShowDialogOnError = showDialogOnError;
+            SearchForFirmwareUpdate = searchForFirmwareUpdate;
         }
     }
 }

@@ -54,7 +54,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.View
                 // event. The handler detaches itself, so it runs only once.
                 if (((FrameworkElement)sender).IsLoaded)
                 {
-                    model.Settings.SmartStick.ReloadRequired(this, new ReloadEventArgs(reloadSettings: true, allowPartialReset: true));
+                    model.Settings.SmartStick.ReloadRequired(this, new ReloadEventArgs(showDialogOnError: true, searchForFirmwareUpdate: true));
                 }
                 else
                 {
@@ -82,7 +82,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.View
 
         private void OnSmartStickLoaded(object sender, RoutedEventArgs e)
         {
-            ((MainWindowViewModel)this.DataContext).Settings.SmartStick.ReloadRequired(this, new ReloadEventArgs(reloadSettings: true, allowPartialReset: true));
+            ((MainWindowViewModel)this.DataContext).Settings.SmartStick.ReloadRequired(this, new ReloadEventArgs(showDialogOnError: true, searchForFirmwareUpdate: true));
             this.Loaded -= OnSmartStickLoaded;
         }
 
