@@ -72,7 +72,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
             {
                 // Configuration needs a serial starting with "SK", firmware update enabled, and no
                 // operation in progress. A null serial counts as not enabled.
-                return (SerialNumber?.StartsWith("SK") ?? false) && isFirmwareUpdateEnabled && !IsBusy;
+                return (SerialNumber?.StartsWith(SmartStickViewModel.FirmwareSerialPrefix) ?? false) && isFirmwareUpdateEnabled && !IsBusy;
             }
         }
 
@@ -591,7 +591,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
                     // A null serial means no key or a read error, and GetSerialNumber has already
                     // handled it. A serial without "SK" shows the firmware message only when the
                     // caller asked for error dialogs.
-                    if (SerialNumber == null || !SerialNumber.StartsWith("SK"))
+                    if (SerialNumber == null || !SerialNumber.StartsWith(SmartStickViewModel.FirmwareSerialPrefix))
                     {
                         if (SerialNumber != null && e.ShowDialogOnError)
                         {

@@ -352,7 +352,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
             this.IsFirmwareUpdateEnabled = false;
 
             // check if boot is required
-            if (this.serialNumber != null && this.serialNumber.StartsWith("SK"))
+            if (this.serialNumber != null && this.serialNumber.StartsWith(SmartStickViewModel.FirmwareSerialPrefix))
             {
                 try
                 {
