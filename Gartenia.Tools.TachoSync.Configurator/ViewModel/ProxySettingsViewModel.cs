@@ -39,7 +39,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
                 NotifyPropertyChanged(nameof(Port));
                 NotifyPropertyChanged(nameof(Credentials));
 
-                ((DelegateCommand)TestCommand).RaiseCanExecuteChanged();
+                testCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -51,7 +51,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
                 model.Address = value;
                 NotifyPropertyChanged();
 
-                ((DelegateCommand)TestCommand).RaiseCanExecuteChanged();
+                testCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -67,7 +67,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
                 if (int.TryParse(value, out int portValue))
                     model.Port = portValue;
 
-                ((DelegateCommand)TestCommand).RaiseCanExecuteChanged();
+                testCommand.RaiseCanExecuteChanged();
                 NotifyPropertyChanged();
             }
         }
@@ -101,7 +101,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
         /// Credential validity is wired here so the Test button's enabled state is re-evaluated
         /// when it changes.
         /// </summary>
-        internal void Credentials_IsValidChanged(object sender, EventArgs e) => ((DelegateCommand)TestCommand).RaiseCanExecuteChanged();
+        internal void Credentials_IsValidChanged(object sender, EventArgs e) => testCommand.RaiseCanExecuteChanged();
 
         private string Validate(string propertyName)
         {

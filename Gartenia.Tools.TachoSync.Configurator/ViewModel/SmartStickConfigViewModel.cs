@@ -155,7 +155,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
             }
         }
 
-        public string[] SpeedProfileActivationComboBoxItems => new[] { true, false }.Select(o => ToResourceString((bool?)o)).ToArray();
+        public string[] SpeedProfileActivationComboBoxItems => new[] { true, false }.Select(o => ToResourceString(o)).ToArray();
 
         private bool? DownloadSpeedProfile
         {
@@ -303,7 +303,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
                 // Parses the text before the first space as a number, e.g. "1" gives 1.
                 // Round-tripping requires WaitTimes[n-1] to begin with n. Text that is not numeric
                 // throws FormatException.
-                waitTimeMinutes = value != null ? (uint)uint.Parse(value.Split(' ')[0]) : (uint?)null;
+                waitTimeMinutes = value != null ? uint.Parse(value.Split(' ')[0]) : (uint?)null;
                 NotifyPropertyChanged(nameof(WaitTime));
             }
         }
@@ -319,7 +319,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
         public ICommand ChangeBlePasswordCommand
         {
             get => changeBlePasswordCommand ??
-                    (changeBlePasswordCommand = new DelegateCommand(new Action<object>((o) =>
+                    (changeBlePasswordCommand = new DelegateCommand((o) =>
                     {
                         // The dialog is modal. Starting and stopped bracket it, and the reload
                         // afterwards picks up any change the dialog made.
@@ -327,19 +327,19 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
                         new ChangePasswordDialogView(cancellationToken, logger).ShowDialog();
                         SmartStickOperationStopped(this, EventArgs.Empty);
                         RequiresConfigReload(this, new ReloadEventArgs(false));
-                    })));
+                    }));
         }
 
         public ICommand InitializeSmartStickCommand
         {
             get => initializeSmartStickCommand ??
-                    (initializeSmartStickCommand = new DelegateCommand(new Action<object>((o) =>
+                    (initializeSmartStickCommand = new DelegateCommand((o) =>
                     {
                         SmartStickOperationStarting(this, EventArgs.Empty);
                         new InitializeSmartStickDialogView(cancellationToken, logger).ShowDialog();
                         SmartStickOperationStopped(this, EventArgs.Empty);
                         RequiresConfigReload(this, new ReloadEventArgs(false));
-                    })));
+                    }));
         }
 
         /// <summary>
@@ -751,7 +751,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
                     case SmartStick.DisplayModes.HybridMode:
                         // Minutes to milliseconds, e.g. 5 gives 300000. Choosing hybrid in
                         // SmartStickMode always sets a wait time first.
-                        value = (uint)TimeSpan.FromMinutes((double)waitTimeMinutes.Value).TotalMilliseconds;
+                        value = (uint)TimeSpan.FromMinutes(waitTimeMinutes.Value).TotalMilliseconds;
                         break;
                     default:
                         break;

@@ -286,16 +286,16 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
                 }
 
                 var uploader = new ContainerUploader(this.settings, this.cancellationToken, App.LoggerFactory);
-                IEnumerable<SmartStickFile> errors = await uploader.UploadSmartStickAsync((Models.AccountSettings)this.AccountSettings.Model, this.settings.ProxySettings, files);
+                IEnumerable<SmartStickFile> errors = await uploader.UploadSmartStickAsync(this.AccountSettings.Model, this.settings.ProxySettings, files);
 
                 if (!string.IsNullOrEmpty(this.AccountSettings?.ErrorPath?.Path))
                 {
                     foreach (var error in errors)
                     {
-                        using (FileStream FileStream = File.Create(GetErrorFilePath(this.AccountSettings.ErrorPath.Path, error.Name), error.Data.Length))
+                        using (FileStream fileStream = File.Create(GetErrorFilePath(this.AccountSettings.ErrorPath.Path, error.Name), error.Data.Length))
                         {
                             this.logger.LogDebug("writing {0} to {1}", error.Name, this.AccountSettings.ErrorPath.Path);
-                            FileStream.Write(error.Data, 0, error.Data.Length);
+                            fileStream.Write(error.Data, 0, error.Data.Length);
                         }
                     }
 

@@ -110,13 +110,13 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 			// There is always at least one upload row. A row's remove command is only enabled
 			// while more than one row exists.
 			if (model.UploadPaths.Count == 0)
-				UploadPaths.Add(new PathViewModel(new Directory((string)null), () => UploadPaths.Count > 1));
+				UploadPaths.Add(new PathViewModel(new Directory(null), () => UploadPaths.Count > 1));
 			else
 				foreach (var o in model.UploadPaths)
 					UploadPaths.Add(new PathViewModel(o, () => UploadPaths.Count > 1));
 
 			addUploadPathCommand = new DelegateCommand(
-					o => UploadPaths.Add(new PathViewModel(new Directory((string)null), () => UploadPaths.Count > 1)),
+					o => UploadPaths.Add(new PathViewModel(new Directory(null), () => UploadPaths.Count > 1)),
 					o => !UploadPaths.Any(p => string.IsNullOrEmpty(p.Path)));
 
 			removeAccountCommand = new DelegateCommand(o => {
@@ -166,7 +166,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 				goto default;
 			case NotifyCollectionChangedAction.Reset:
 			default:
-				(AddUploadPathCommand as DelegateCommand)?.RaiseCanExecuteChanged();
+				addUploadPathCommand?.RaiseCanExecuteChanged();
 				break;
 			}
 		}
@@ -215,12 +215,12 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 					NotifyPropertyChanged("UploadPaths");
 				}
 			}
-			(AddUploadPathCommand as DelegateCommand)?.RaiseCanExecuteChanged();
+			addUploadPathCommand?.RaiseCanExecuteChanged();
 		}
 
 		private void CredentialsChanged(object sender, PropertyChangedEventArgs e)
 		{
-			(this.CheckCredentialsCommand as AsyncCommand)?.RaiseCanExecuteChanged();
+			checkCredentialsCommand?.RaiseCanExecuteChanged();
 		}
 
 		internal void OnParentChanged(object sender, PropertyChangedEventArgs e)
@@ -230,7 +230,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 			// the command's can-execute check.
 			if (e.PropertyName == "CanRemoveAccount") {
 				canBeRemoved = settings.CanRemoveAccount;
-				(RemoveAccountCommand as DelegateCommand)?.RaiseCanExecuteChanged();
+				removeAccountCommand?.RaiseCanExecuteChanged();
 			}
 		}
 	}
