@@ -71,7 +71,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 			}
 		}
 
-		public string[] ContainerFormats => new string[5] { "DLC", "DDD", "C1B", "V1B", "TGD" };
+		public string[] ContainerFormats => new[] { "DLC", "DDD", "C1B", "V1B", "TGD" };
 
 		public string ContainerFormat
 		{
@@ -90,7 +90,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 
 		internal Models.Settings Model => new Models.Settings
 		{
-			AccountSettings = AccountSettings.Select((TachoSyncAccountSettingsViewModel o) => o.Model).ToList(),
+			AccountSettings = AccountSettings.Select(o => o.Model).ToList(),
 			ContainerFormat = containerFormat,
 			UpdateInterval = updateInterval,
 			ProxySettings = ProxySettings.Model,
@@ -189,21 +189,21 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 				AccountSettings.Remove(tachoSyncAccountSettingsViewModel);
 				break;
 			case "IsLoadingCompanies":
-				LoadText = ((!tachoSyncAccountSettingsViewModel.IsLoadingCompanies) ? null : Properties.Resources.LabelLoadingCompanies);
+				LoadText = tachoSyncAccountSettingsViewModel.IsLoadingCompanies ? Properties.Resources.LabelLoadingCompanies : null;
 				break;
 			case "DownloadPath":
 				// Compared against the other accounts only; the edited account's own folders never
 				// count as duplicates.
-				CheckPath(tachoSyncAccountSettingsViewModel.DownloadPath, AccountSettings.Except(new TachoSyncAccountSettingsViewModel[1] { tachoSyncAccountSettingsViewModel }));
+				CheckPath(tachoSyncAccountSettingsViewModel.DownloadPath, AccountSettings.Except(new[] { tachoSyncAccountSettingsViewModel }));
 				break;
 			case "UploadPaths":
 				{
 					// Only the first upload path not yet validated is checked; paths already
 					// accepted are skipped.
-					PathViewModel pathViewModel = tachoSyncAccountSettingsViewModel.UploadPaths.FirstOrDefault((PathViewModel o) => !o.IsValidated);
+					PathViewModel pathViewModel = tachoSyncAccountSettingsViewModel.UploadPaths.FirstOrDefault(o => !o.IsValidated);
 					if (pathViewModel != null)
 					{
-						CheckPath(pathViewModel, AccountSettings.Except(new TachoSyncAccountSettingsViewModel[1] { tachoSyncAccountSettingsViewModel }));
+						CheckPath(pathViewModel, AccountSettings.Except(new[] { tachoSyncAccountSettingsViewModel }));
 					}
 					break;
 				}
@@ -221,7 +221,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 			{
 				return;
 			}
-			TachoSyncAccountSettingsViewModel tachoSyncAccountSettingsViewModel = accounts.FirstOrDefault((TachoSyncAccountSettingsViewModel o) => path.Path.Equals(o.DownloadPath.Path, StringComparison.OrdinalIgnoreCase));
+			TachoSyncAccountSettingsViewModel tachoSyncAccountSettingsViewModel = accounts.FirstOrDefault(o => path.Path.Equals(o.DownloadPath.Path, StringComparison.OrdinalIgnoreCase));
 			if (tachoSyncAccountSettingsViewModel != null)
 			{
 				path.Path = null;
@@ -229,7 +229,7 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 			}
 			else
 			{
-				tachoSyncAccountSettingsViewModel = accounts.FirstOrDefault((TachoSyncAccountSettingsViewModel o) => o.UploadPaths.Any((PathViewModel p) => path.Path.Equals(p.Path, StringComparison.OrdinalIgnoreCase)));
+				tachoSyncAccountSettingsViewModel = accounts.FirstOrDefault(o => o.UploadPaths.Any(p => path.Path.Equals(p.Path, StringComparison.OrdinalIgnoreCase)));
 				if (tachoSyncAccountSettingsViewModel != null)
 				{
 					path.Path = null;

@@ -31,20 +31,19 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 		/// <summary>
 		/// The leading empty entry lets the user pick no fallback company.
 		/// </summary>
-		public string[] CompanyTokens => new string[1] { string.Empty }.Concat(companies.Values).ToArray();
+		public string[] CompanyTokens => new[] { string.Empty }.Concat(companies.Values).ToArray();
 
 		public string FallbackCompany
 		{
 			get
 			{
-				string value;
-				return (fallbackCompanyIdent != null && companies.TryGetValue(fallbackCompanyIdent, out value)) ? value : null;
+				return fallbackCompanyIdent != null && companies.TryGetValue(fallbackCompanyIdent, out var value) ? value : null;
 			}
 			set
 			{
 				// An unknown or null token matches no entry and yields a null ident, which clears
 				// the fallback.
-				fallbackCompanyIdent = companies.FirstOrDefault((KeyValuePair<string, string> p) => p.Value.Equals(value)).Key;
+				fallbackCompanyIdent = companies.FirstOrDefault(p => p.Value.Equals(value)).Key;
 				NotifyPropertyChanged(nameof(FallbackCompany));
 			}
 		}
@@ -80,12 +79,12 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 			this.model = model;
 			// A null dictionary from the model is replaced so the lookups in FallbackCompany and
 			// CompanyTokens always have a dictionary to work on.
-			companies = ((model.Companies != null) ? model.Companies : new Dictionary<string, string>());
+			companies = model.Companies ?? new Dictionary<string, string>();
 			fallbackCompanyIdent = model.FallbackCompanyIdent;
 			Credentials = new CredentialsViewModel(model.Credentials, logger);
 			Credentials.PropertyChanged += CredentialsChanged;
 			ErrorPath = new PathViewModel(model.ErrorPath, null);
-			checkCredentialsCommand = new AsyncCommand(async delegate
+			checkCredentialsCommand = new AsyncCommand(async () =>
 			{
 				IsLoadingCompanies = true;
 				try
@@ -94,10 +93,9 @@ namespace Gartenia.Tools.TachoSync.Configurator.ViewModel
 					// An empty password after the dialog means no company lookup is made.
 					if (!string.IsNullOrEmpty(Credentials.Password))
 					{
-						List<Company> source = await Credentials.GetCompaniesAsync(Model, proxySettings?.Model, cancellationToken);
 						// A null result becomes an empty map; duplicate idents in the result would
 						// make ToDictionary throw.
-						this.companies = source?.ToDictionary((Company o) => o.Ident, (Company o) => o.Token) ?? new Dictionary<string, string>();
+						this.companies = (await Credentials.GetCompaniesAsync(Model, proxySettings?.Model, cancellationToken))?.ToDictionary(o => o.Ident, o => o.Token) ?? new Dictionary<string, string>();
 						NotifyPropertyChanged(nameof(CompanyTokens));
 						// With exactly one company it becomes the fallback automatically.
 						if (companies.Count == 1)
