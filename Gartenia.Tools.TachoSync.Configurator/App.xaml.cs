@@ -38,8 +38,8 @@ namespace Gartenia.Tools.TachoSync.Configurator
                 logger.LogError("could not write to folder of configuration.dat. exiting.");
                 Shutdown();
             }
-            catch (XamlParseException ex) when (ex.InnerException is PrivilegeNotHeldException innerEx2
-                && innerEx2.PrivilegeName.Equals(FileSystemRights.Read.ToString()))
+            catch (XamlParseException ex) when (ex.InnerException is PrivilegeNotHeldException innerEx
+                && innerEx.PrivilegeName.Equals(FileSystemRights.Read.ToString()))
             {
                 CustomMessageBoxView.Show(Configurator.Properties.Resources.MessageBoxTextConfigIOErrorRead, Configurator.Properties.Resources.MessageBoxCaptionConfigIOError, MessageBoxButton.OK, MessageBoxImage.Error);
                 logger.LogError("could not read configuration.dat. exiting.");
@@ -48,14 +48,14 @@ namespace Gartenia.Tools.TachoSync.Configurator
             catch (Exception ex)
             {
                 CustomMessageBoxView.Show(Configurator.Properties.Resources.MessageBoxTextUnknownError, Configurator.Properties.Resources.MessageBoxCaptionConfigIOError, MessageBoxButton.OK, MessageBoxImage.Error);
-                Exception ex2 = ex;
+                Exception current = ex;
                 // Each link of the InnerException chain is logged separately, because the XAML
                 // wrapper would otherwise hide the root cause.
                 do
                 {
-                    logger.LogError(ex2, "Error creating view model.");
-                    ex2 = ex2.InnerException;
-                } while (ex2 != null);
+                    logger.LogError(current, "Error creating view model.");
+                    current = current.InnerException;
+                } while (current != null);
                 // No window is open at this point, so the app has to be ended explicitly.
                 Shutdown();
             }
