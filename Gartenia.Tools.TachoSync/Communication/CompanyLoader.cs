@@ -105,10 +105,8 @@ namespace Gartenia.Tools.TachoSync.Communication
                 }
                 else
                 {
-                    {
-                        // Only reached when the last page came back OK with data.
-                        return apiCompanies.Select(o => new Company(o.Ident, o.Token));
-                    }
+                    // Only reached when the last page came back OK with data.
+                    return apiCompanies.Select(o => new Company(o.Ident, o.Token));
                 }
             }
 

@@ -171,7 +171,7 @@ namespace Gartenia.Tools.TachoSync.Communication
                     if (File.Exists(outputFile)) { continue; }
                     using var fs = File.Create(outputFile);
                     fs.Write(container.BinaryData, 0, container.BinaryData.Length);
-                };
+                }
 
                 if (company.IsFinished) { break; }
             } while (!CancellationToken.IsCancellationRequested);
